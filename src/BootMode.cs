@@ -1,0 +1,11 @@
+namespace Simulator
+{
+    /// <summary>
+    /// Only these two modes exist.
+    /// </summary>
+    enum BootMode
+    {
+        Standalone,
+        Related
+    }
+}
