@@ -6,6 +6,7 @@ namespace Simulator
     enum BootMode
     {
         Standalone,
+        Independent = Standalone,
         Related
     }
 }
