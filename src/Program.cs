@@ -524,8 +524,9 @@ namespace Simulator
         /// Counts must match first. Each configured controller then takes one running process with
         /// its exe name, and that process's command line must equal one of the expected command
         /// lines built with the same placeholder substitution as StartControllers. Matched
-        /// processes are removed so one process cannot satisfy two entries. Expansion I/O boards
-        /// are not part of this comparison.
+        /// processes are removed from a copy of the list, so one process cannot satisfy two entries
+        /// and CloseControllers still finds them all. Expansion I/O boards are not part of this
+        /// comparison.
         /// </summary>
         private static bool CheckControllers()
         {
@@ -537,6 +538,7 @@ namespace Simulator
             else
             {
                 List<string> compare = new List<string>();
+                List<Process> candidates = new List<Process>(processList);
 
                 foreach (var element in topologyInfos.ToArray())
                 {
@@ -568,13 +570,13 @@ namespace Simulator
                         if (!String.IsNullOrWhiteSpace(ctrlInfo.ExeFilePath))
                         {
                             string ctrlName = Path.GetFileNameWithoutExtension(ctrlInfo.ExeFilePath);
-                            Process targetProc = processList.Find(p => p.ProcessName.Equals(ctrlName, StringComparison.OrdinalIgnoreCase));
+                            Process targetProc = candidates.Find(p => p.ProcessName.Equals(ctrlName, StringComparison.OrdinalIgnoreCase));
                             if (targetProc == null)
                             {
                                 bSame = false;
                                 break;
                             }
-                            processList.Remove(targetProc);
+                            candidates.Remove(targetProc);
                             string commandLineArgs = targetProc.GetCommandLineArgs();
                             if (commandLineArgs != null)
                             {
@@ -724,7 +726,7 @@ namespace Simulator
                 {
                     Process proc = Array.Find(existProcesses, p =>
                     {
-                        return p.GetCommandLineArgs().Contains(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, appName));
+                        return p.GetCommandLineArgs()?.Contains(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, appName)) == true;
                     });
 
                     if (proc != null)
@@ -752,13 +754,17 @@ namespace Simulator
                         });
 
                         // Outside Independent mode, the simulator shuts down when the CNC software
-                        // exits. The window field is read when that exit happens, after Main has
-                        // assigned it.
+                        // exits. If that exit comes before Main has assigned the window field,
+                        // the task waits for it.
                         if (Program.bootMode != BootMode.Independent)
                         {
                             Task.Factory.StartNew(() =>
                             {
                                 proc.WaitForExit();
+                                while (window == null)
+                                {
+                                    Thread.Sleep(DELAY_TIME);
+                                }
                                 window.Exit();
                             });
                         }
