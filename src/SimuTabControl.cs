@@ -28,7 +28,12 @@ namespace Simulator
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            foreach (Process process in appList)
+            Process[] processes;
+            lock (appList)
+            {
+                processes = appList.ToArray();
+            }
+            foreach (Process process in processes)
             {
                 try
                 {
@@ -111,9 +116,13 @@ namespace Simulator
                             if (Items.Contains(tabItem))
                                 Items.Remove(tabItem);
                         });
-                        // Removing the exited process means Dispose will not try to kill it.
-                        if (appList.Contains(process))
-                            appList.Remove(process);
+                        // Removing the exited process means Dispose will not try to kill it. The
+                        // lock keeps watchers that finish together and Dispose from racing on the list.
+                        lock (appList)
+                        {
+                            if (appList.Contains(process))
+                                appList.Remove(process);
+                        }
                     });
                 }
             }
