@@ -174,7 +174,7 @@ namespace Simulator
                 // Gives the freshly started controller processes a short settle time, the same 500
                 // ms as the watch interval, before the tabs are launched.
                 Thread.Sleep(WATCH_INTERVAL);
-                SimuTabControl.Lanuch();
+                SimuTabControl.Launch();
 
                 Grid grid = new Grid();
                 grid.Children.Add(SimuTabControl);
@@ -682,7 +682,7 @@ namespace Simulator
                                     .Replace(WINDOW_STATE, WIDNOW_MINI);
                             }
 
-                            SimuTabItem item = SimuTabControl.AddTableItem(element.ControllerName);
+                            SimuTabItem item = SimuTabControl.AddTabItem(element.ControllerName);
                             startupTasks.Add(SimuTabControl.Initialize(Path.Combine(deviceBasePath, ctrlInfo.ExeFilePath), commandLineStr, item));
                         }
                     }
@@ -693,7 +693,7 @@ namespace Simulator
                         {
                             if (!String.IsNullOrWhiteSpace(exioInfo.ExeFilePath))
                             {
-                                SimuTabItem item = SimuTabControl.AddTableItem(exInfo.ExioName);
+                                SimuTabItem item = SimuTabControl.AddTabItem(exInfo.ExioName);
                                 startupTasks.Add(SimuTabControl.Initialize(Path.Combine(deviceBasePath, exioInfo.ExeFilePath), exioInfo.Arguments, item));
                             }
                         }

@@ -58,7 +58,7 @@ namespace Simulator
         /// </summary>
         /// <param name="title"></param>
         /// <returns></returns>
-        internal SimuTabItem AddTableItem(string title)
+        internal SimuTabItem AddTabItem(string title)
         {
             // The shortcut comes from the tab count at the time of adding. For example, the third
             // tab gets 'E', and from the 27th tab on the shortcut is an empty string.
@@ -97,7 +97,7 @@ namespace Simulator
         /// <summary>
         /// 嵌入并监视进程
         /// </summary>
-        internal void Lanuch()
+        internal void Launch()
         {
             foreach (object item in Items)
             {

@@ -176,7 +176,7 @@ namespace Simulator
                 var stbItem = btn.GetParent<SimuTabItem>();
                 if (stbItem != null)
                 {
-                    // The tab is removed before the kill so that the watcher in Lanuch finds it
+                    // The tab is removed before the kill so that the watcher in Launch finds it
                     // gone and skips its own removal. Kill failures, such as a process that has
                     // already exited, are ignored.
                     Program.SimuTabControl.Items.Remove(stbItem);
