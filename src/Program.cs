@@ -106,7 +106,7 @@ namespace Simulator
         private const string BUS_NO = "{BusNo}";
         private const string TYPE_NAME = "{TypeName}";
         private const string WINDOW_STATE = "{State}";
-        private const string WIDNOW_MINI = "1";
+        private const string WINDOW_MINI = "1";
 
         private const string DEVICE_WAIT_HANDLE_NAME = "PhoenixSimuAppEventWaitHandle";
         private const string EVENT_WAIT_HANDLE_NAME = "SingletonPhoenixSimuApp";
@@ -553,7 +553,7 @@ namespace Simulator
                                     .Replace(CTRL_NO, element.ControllerNo.ToString())
                                     .Replace(BUS_NO, element.BusNo.ToString())
                                     .Replace(TYPE_NAME, element.ControllerName)
-                                    .Replace(WINDOW_STATE, WIDNOW_MINI);
+                                    .Replace(WINDOW_STATE, WINDOW_MINI);
 
                                 // The executable path is quoted to match the form in which the
                                 // command line of the started process is read back.
@@ -679,7 +679,7 @@ namespace Simulator
                                     .Replace(CTRL_NO, element.ControllerNo.ToString())
                                     .Replace(BUS_NO, element.BusNo.ToString())
                                     .Replace(TYPE_NAME, element.ControllerName)
-                                    .Replace(WINDOW_STATE, WIDNOW_MINI);
+                                    .Replace(WINDOW_STATE, WINDOW_MINI);
                             }
 
                             SimuTabItem item = SimuTabControl.AddTabItem(element.ControllerName);
@@ -733,7 +733,7 @@ namespace Simulator
                     {
                         Task.Factory.StartNew(() =>
                         {
-                            bool bFinded = false;
+                            bool bFound = false;
                             int tries = 0;
 
                             do
@@ -746,9 +746,9 @@ namespace Simulator
                                 }
                                 else
                                 {
-                                    bFinded = true;
+                                    bFound = true;
                                 }
-                            } while (!bFinded && tries < MAX_TRIES);
+                            } while (!bFound && tries < MAX_TRIES);
 
                             HandleRunningInstance(proc);
                         });

@@ -43,8 +43,8 @@ namespace Simulator
             FmForms.MenuItem exit = new FmForms.MenuItem("退出(Exit)");
             exit.Click += new EventHandler(Exit_Click);
             //关联托盘控件
-            FmForms.MenuItem[] childen = new System.Windows.Forms.MenuItem[] { open, exit };
-            notifyIcon.ContextMenu = new FmForms.ContextMenu(childen);
+            FmForms.MenuItem[] children = new System.Windows.Forms.MenuItem[] { open, exit };
+            notifyIcon.ContextMenu = new FmForms.ContextMenu(children);
             notifyIcon.MouseDoubleClick += new FmForms.MouseEventHandler(NotifyIcon_MouseDoubleClick);
         }
         /// <summary>
