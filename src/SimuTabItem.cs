@@ -103,7 +103,6 @@ namespace Simulator
                 Host = new WForms.Integration.WindowsFormsHost { Child = panel };
                 Grid.Children.Add(Host);
 
-                var style = NativeMethods.GetWindowLong(iter, GWL_STYLE);
                 // Replacing the whole style with child and visible drops the caption and border,
                 // which strips the frame.
                 NativeMethods.SetWindowLong(
@@ -168,7 +167,6 @@ namespace Simulator
 
             NativeMethods.SetParent(mainWindow, IntPtr.Zero);
 
-            var style = NativeMethods.GetWindowLong(mainWindow, GWL_STYLE);
             NativeMethods.SetWindowLong(
                 mainWindow, GWL_STYLE, new IntPtr(WS_CHILD | WS_VISIBLE));
 
